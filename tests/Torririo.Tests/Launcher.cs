@@ -121,7 +121,7 @@ sealed class Site : IDisposable
     {
         if (!process.HasExited) process.Kill();
         process.WaitForExit();
-        Directory.Delete(Root, true);
+        if (Directory.Exists(Root)) Directory.Delete(Root, true);
     }
 }
 
