@@ -167,7 +167,7 @@ public class WindowTests
     }
 
     [Fact]
-    public void TheClientFolderIsRememberedAndItsParentUsedForSystem()
+    public void TheClientFolderIsRememberedUnlessTheClientStandsBesideTheLauncher()
     {
         using (Site site = new Site())
         {
@@ -182,6 +182,15 @@ public class WindowTests
             Assert.Equal(site.Client, File.ReadAllText(saved).Trim());
             using (Window window = new Window())
                 Assert.Equal(site.Client, window.Text("folder"));
+
+            string beside = Path.Combine(Launcher.Here, "system");
+            Launcher.Write(Path.Combine(beside, "L2.exe"), "client beside the launcher");
+            try
+            {
+                using (Window window = new Window())
+                    Assert.Equal(Path.GetFullPath(Launcher.Here).TrimEnd('/'), window.Text("folder"));
+            }
+            finally { Directory.Delete(beside, true); }
         }
     }
 
